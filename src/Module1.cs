@@ -8,9 +8,8 @@ using System.Security;
 /// </summary>
 internal static unsafe class Module1
 {
-	[DllImport("", EntryPoint="", SetLastError=true, CallingConvention=CallingConvention.Cdecl)]
+	[DllImport("nisearch", EntryPoint="NISearch_Release", SetLastError=true, CallingConvention=CallingConvention.Cdecl)]
 	[SuppressUnmanagedCodeSecurity]
-	[MethodImpl(MethodImplOptions.Unmanaged)]
 	internal static extern int NISearch_Release(ushort* p0);
 
 
@@ -18,20 +17,17 @@ internal static unsafe class Module1
 	/// Native allocator paired with delete below; memory from it must be released only through
 	/// delete, never through a managed allocator.
 	/// </summary>
-	[MethodImpl(MethodImplOptions.Unmanaged)]
-	[DllImport("", EntryPoint="", SetLastError=true, CallingConvention=CallingConvention.Cdecl)]
+	[DllImport("libc", EntryPoint="malloc", SetLastError=true, CallingConvention=CallingConvention.Cdecl)]
 	[SuppressUnmanagedCodeSecurity]
 	internal static extern void* @new(uint p0);
 
 
-	[DllImport("", EntryPoint="", SetLastError=true, CallingConvention=CallingConvention.Cdecl)]
-	[MethodImpl(MethodImplOptions.Unmanaged)]
+	[DllImport("nisearch", EntryPoint="AbortAsyncSearch", SetLastError=true, CallingConvention=CallingConvention.Cdecl)]
 	[SuppressUnmanagedCodeSecurity]
 	internal static extern int AbortAsyncSearch(void* p0);
 
 
-	[MethodImpl(MethodImplOptions.Unmanaged)]
-	[DllImport("", EntryPoint="", SetLastError=true, CallingConvention=CallingConvention.Cdecl)]
+	[DllImport("libc", EntryPoint="free", SetLastError=true, CallingConvention=CallingConvention.Cdecl)]
 	[SuppressUnmanagedCodeSecurity]
 	internal static extern void delete(void* p0);
 
@@ -40,19 +36,16 @@ internal static unsafe class Module1
 	/// Takes the session id by value, so callers dereference their stored pointer before calling.
 	/// </summary>
 	[SuppressUnmanagedCodeSecurity]
-	[DllImport("", EntryPoint="", SetLastError=true, CallingConvention=CallingConvention.Cdecl)]
-	[MethodImpl(MethodImplOptions.Unmanaged)]
+	[DllImport("nisearch", EntryPoint="NISearch_CloseSession", SetLastError=true, CallingConvention=CallingConvention.Cdecl)]
 	internal static extern int NISearch_CloseSession(uint p0);
 
 
-	[DllImport("", EntryPoint="", SetLastError=true, CallingConvention=CallingConvention.Cdecl)]
+	[DllImport("nisearch", EntryPoint="InitSearchWithContext", SetLastError=true, CallingConvention=CallingConvention.Cdecl)]
 	[SuppressUnmanagedCodeSecurity]
-	[MethodImpl(MethodImplOptions.Unmanaged)]
 	internal static extern void* InitSearchWithContext(uint p0, void* p1);
 
 
-	[MethodImpl(MethodImplOptions.Unmanaged)]
-	[DllImport("", EntryPoint="", SetLastError=true, CallingConvention=CallingConvention.Cdecl)]
+	[DllImport("nisearch", EntryPoint="FinishSearch", SetLastError=true, CallingConvention=CallingConvention.Cdecl)]
 	[SuppressUnmanagedCodeSecurity]
 	internal static extern int FinishSearch(void* p0);
 
@@ -61,8 +54,7 @@ internal static unsafe class Module1
 	/// The reply arrives through the ushort** out parameter as a UTF-16 string allocated on the
 	/// native side.
 	/// </summary>
-	[MethodImpl(MethodImplOptions.Unmanaged)]
-	[DllImport("", EntryPoint="", SetLastError=true, CallingConvention=CallingConvention.Cdecl)]
+	[DllImport("nisearch", EntryPoint="SyncSearch", SetLastError=true, CallingConvention=CallingConvention.Cdecl)]
 	[SuppressUnmanagedCodeSecurity]
 	internal static extern int SyncSearch(void* p0, ushort* p1, ushort** p2, uint p3);
 
@@ -72,8 +64,7 @@ internal static unsafe class Module1
 	/// duration of the call.
 	/// </summary>
 	[SuppressUnmanagedCodeSecurity]
-	[DllImport("", EntryPoint="", SetLastError=true, CallingConvention=CallingConvention.Cdecl)]
-	[MethodImpl(MethodImplOptions.Unmanaged)]
+	[DllImport("nisearch", EntryPoint="NISearch_OpenSession", SetLastError=true, CallingConvention=CallingConvention.Cdecl)]
 	internal static extern int NISearch_OpenSession(ushort* p0, uint* p1);
 
 
@@ -81,7 +72,6 @@ internal static unsafe class Module1
 	/// Imported with stdcall, unlike the rest, matching the platform's own calling convention.
 	/// </summary>
 	[SuppressUnmanagedCodeSecurity]
-	[MethodImpl(MethodImplOptions.Unmanaged)]
-	[DllImport("", EntryPoint="", SetLastError=true, CallingConvention=CallingConvention.StdCall)]
+	[DllImport("nisearch", EntryPoint="Sleep", SetLastError=true, CallingConvention=CallingConvention.StdCall)]
 	internal static extern void Sleep(uint p0);
 }

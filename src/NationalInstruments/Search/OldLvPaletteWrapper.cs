@@ -19,7 +19,7 @@ namespace NationalInstruments.Search
     internal partial class OldLvPaletteWrapper : IPlugin, IDisposable
     {
         /// <summary>
-        /// Cleared by ResetInitFlag; nothing shown here sets it to true.
+        /// Set by AsyncSearchCore once the engine session is open; cleared by ResetInitFlag.
         /// </summary>
         private bool _isInitialized;
         /// <summary>
@@ -146,16 +146,20 @@ namespace NationalInstruments.Search
             {
                 throw new SearchPluginException((PluginErrorcode)(-1003), "LvPaletteSearch.dll sucks in previous async for more than 5 seconds.");
             }
-            // Clearing happens under the lock so results from an earlier query cannot mix into
-            // this one.
-            this._resultQueue.Clear();
-            if ((argument != null) && !worker.CancellationPending)
+            try
             {
-                this.AsyncSearchCore(argument.Query, worker);
+                // Clearing happens under the lock so results from an earlier query cannot mix into
+                // this one.
+                this._resultQueue.Clear();
+                if ((argument != null) && !worker.CancellationPending)
+                {
+                    this.AsyncSearchCore(argument.Query, worker);
+                }
             }
-            // Exit is not in a finally block, so an exception from AsyncSearchCore leaves the lock
-            // held and later workers time out.
-            Monitor.Exit(this._AsyncLock);
+            finally
+            {
+                Monitor.Exit(this._AsyncLock);
+            }
             e.Cancel = worker.CancellationPending;
         }
 
