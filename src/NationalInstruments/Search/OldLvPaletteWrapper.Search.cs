@@ -28,37 +28,37 @@ namespace NationalInstruments.Search
             {
                 this.CloseClientSession();
                 this.RegisterCallback();
-                this._pSession = (uint*) Module1.@new(sizeof(uint));
+                this._pSession = (uint*) NativeMethods.@new(sizeof(uint));
                 fixed (char* name = s_category)
                 {
-                    status = Module1.NISearch_OpenSession((ushort*) name, this._pSession);
+                    status = NativeMethods.NISearch_OpenSession((ushort*) name, this._pSession);
                 }
                 if (status < 0)
                 {
                     throw new SearchPluginException((PluginErrorcode) status, "LvPaletteSearch could not open a search session.");
                 }
-                this._hNSPltSch = Module1.InitSearchWithContext(*this._pSession, this._pFunc);
+                this._hNSPltSch = NativeMethods.InitSearchWithContext(*this._pSession, this._pFunc);
                 this._isInitialized = true;
             }
             ushort* reply = null;
             fixed (char* text = this.ToXML(query))
             {
-                status = Module1.SyncSearch(this._hNSPltSch, (ushort*) text, &reply, 0);
+                status = NativeMethods.SyncSearch(this._hNSPltSch, (ushort*) text, &reply, 0);
             }
             if (status < 0)
             {
                 throw new SearchPluginException((PluginErrorcode) status, "LvPaletteSearch search failed.");
             }
             this._resultQueue.Enqueue(Marshal.PtrToStringUni(new IntPtr(reply)));
-            Module1.NISearch_Release(reply);
+            NativeMethods.NISearch_Release(reply);
             // Status 1 says that more replies follow through PaletteStatusFn.
             while ((this._status == 1) && !worker.CancellationPending)
             {
-                Module1.Sleep(10);
+                NativeMethods.Sleep(10);
             }
             if (worker.CancellationPending)
             {
-                Module1.AbortAsyncSearch(this._hNSPltSch);
+                NativeMethods.AbortAsyncSearch(this._hNSPltSch);
                 return;
             }
             this.AsyncReport(worker);

@@ -170,16 +170,16 @@ namespace NationalInstruments.Search
             {
                 // Aborting first lets any running search return, so the lock below can be taken
                 // instead of waiting behind it.
-                Module1.AbortAsyncSearch(this._hNSPltSch);
+                NativeMethods.AbortAsyncSearch(this._hNSPltSch);
                 Monitor.Enter(this._AsyncLock);
                 // Runs under the same lock as AsyncWorker, so the search handle is finished only
                 // when no worker is using it.
-                Module1.FinishSearch(this._hNSPltSch);
+                NativeMethods.FinishSearch(this._hNSPltSch);
                 Monitor.Exit(this._AsyncLock);
                 // The session is closed before its storage is deleted, because the id is read
                 // through the pointer.
-                Module1.NISearch_CloseSession(*this._pSession);
-                Module1.delete(this._pSession);
+                NativeMethods.NISearch_CloseSession(*this._pSession);
+                NativeMethods.delete(this._pSession);
                 this._pSession = null;
             }
         }

@@ -1,4 +1,3 @@
-using System.Runtime.CompilerServices;
 using System.Runtime.InteropServices;
 using System.Security;
 
@@ -6,11 +5,11 @@ using System.Security;
 /// Unmanaged entry points used by the palette search wrapper. Every import except Sleep uses the
 /// cdecl convention, so changing the convention here would unbalance the native stack.
 /// </summary>
-internal static unsafe class Module1
+internal static unsafe class NativeMethods
 {
 	[DllImport("nisearch", EntryPoint="NISearch_Release", SetLastError=true, CallingConvention=CallingConvention.Cdecl)]
 	[SuppressUnmanagedCodeSecurity]
-	internal static extern int NISearch_Release(ushort* p0);
+	internal static extern int NISearch_Release(ushort* reply);
 
 
 	/// <summary>
@@ -19,17 +18,17 @@ internal static unsafe class Module1
 	/// </summary>
 	[DllImport("libc", EntryPoint="malloc", SetLastError=true, CallingConvention=CallingConvention.Cdecl)]
 	[SuppressUnmanagedCodeSecurity]
-	internal static extern void* @new(uint p0);
+	internal static extern void* @new(uint size);
 
 
 	[DllImport("nisearch", EntryPoint="AbortAsyncSearch", SetLastError=true, CallingConvention=CallingConvention.Cdecl)]
 	[SuppressUnmanagedCodeSecurity]
-	internal static extern int AbortAsyncSearch(void* p0);
+	internal static extern int AbortAsyncSearch(void* search);
 
 
 	[DllImport("libc", EntryPoint="free", SetLastError=true, CallingConvention=CallingConvention.Cdecl)]
 	[SuppressUnmanagedCodeSecurity]
-	internal static extern void delete(void* p0);
+	internal static extern void delete(void* memory);
 
 
 	/// <summary>
@@ -37,17 +36,17 @@ internal static unsafe class Module1
 	/// </summary>
 	[SuppressUnmanagedCodeSecurity]
 	[DllImport("nisearch", EntryPoint="NISearch_CloseSession", SetLastError=true, CallingConvention=CallingConvention.Cdecl)]
-	internal static extern int NISearch_CloseSession(uint p0);
+	internal static extern int NISearch_CloseSession(uint sessionID);
 
 
 	[DllImport("nisearch", EntryPoint="InitSearchWithContext", SetLastError=true, CallingConvention=CallingConvention.Cdecl)]
 	[SuppressUnmanagedCodeSecurity]
-	internal static extern void* InitSearchWithContext(uint p0, void* p1);
+	internal static extern void* InitSearchWithContext(uint sessionID, void* callback);
 
 
 	[DllImport("nisearch", EntryPoint="FinishSearch", SetLastError=true, CallingConvention=CallingConvention.Cdecl)]
 	[SuppressUnmanagedCodeSecurity]
-	internal static extern int FinishSearch(void* p0);
+	internal static extern int FinishSearch(void* search);
 
 
 	/// <summary>
@@ -56,7 +55,7 @@ internal static unsafe class Module1
 	/// </summary>
 	[DllImport("nisearch", EntryPoint="SyncSearch", SetLastError=true, CallingConvention=CallingConvention.Cdecl)]
 	[SuppressUnmanagedCodeSecurity]
-	internal static extern int SyncSearch(void* p0, ushort* p1, ushort** p2, uint p3);
+	internal static extern int SyncSearch(void* search, ushort* query, ushort** reply, uint p3);
 
 
 	/// <summary>
@@ -65,7 +64,7 @@ internal static unsafe class Module1
 	/// </summary>
 	[SuppressUnmanagedCodeSecurity]
 	[DllImport("nisearch", EntryPoint="NISearch_OpenSession", SetLastError=true, CallingConvention=CallingConvention.Cdecl)]
-	internal static extern int NISearch_OpenSession(ushort* p0, uint* p1);
+	internal static extern int NISearch_OpenSession(ushort* name, uint* sessionID);
 
 
 	/// <summary>
@@ -73,5 +72,5 @@ internal static unsafe class Module1
 	/// </summary>
 	[SuppressUnmanagedCodeSecurity]
 	[DllImport("nisearch", EntryPoint="Sleep", SetLastError=true, CallingConvention=CallingConvention.StdCall)]
-	internal static extern void Sleep(uint p0);
+	internal static extern void Sleep(uint milliseconds);
 }
