@@ -95,11 +95,9 @@ namespace NationalInstruments.Search
             {
                 try
                 {
-                    ushort* ptr = result;
-                    IntPtr ptr2 = new IntPtr((void*)ptr);
                     // Copies the native UTF-16 string into a managed string, so the queue never
                     // refers to native memory after the callback returns.
-                    this._resultQueue.Enqueue(Marshal.PtrToStringUni(ptr2));
+                    this._resultQueue.Enqueue(Marshal.PtrToStringUni(new IntPtr(result)));
                 }
                 catch (SystemException exception)
                 {
@@ -280,9 +278,6 @@ namespace NationalInstruments.Search
         private HitListCollection FromXML(string result)
         {
             Hit hit = null;
-            string str = null;
-            XPathNavigator navigator2 = null;
-            HitList list;
             // A null or empty reply yields an empty collection rather than a parse error.
             if (string.IsNullOrEmpty(result))
             {
@@ -294,11 +289,11 @@ namespace NationalInstruments.Search
                 DtdProcessing = DtdProcessing.Parse,
                 XmlResolver = null
             };
-            XPathNavigator navigator4 = new XPathDocument(XmlReader.Create(input, readerSettings)).CreateNavigator();
+            XPathNavigator root = new XPathDocument(XmlReader.Create(input, readerSettings)).CreateNavigator();
             // Moves to the document element, so Select("Result") finds its direct children.
-            navigator4.MoveToFirstChild();
-            (list = new HitList()).Domain = s_category;
-            foreach (XPathNavigator navigator in navigator4.Select("Result"))
+            root.MoveToFirstChild();
+            HitList list = new HitList { Domain = s_category };
+            foreach (XPathNavigator navigator in root.Select("Result"))
             {
                 try
                 {
@@ -315,11 +310,9 @@ namespace NationalInstruments.Search
                     hit.RawScore = hit.NormScore;
                     foreach (XPathNavigator property in navigator.Select("Property"))
                     {
-                        navigator2 = property;
-                        str = navigator2.GetAttribute("name", navigator.NamespaceURI);
                         // A repeated property name makes Add throw; that exception is not caught
                         // here and ends the whole parse.
-                        hit.Properties.Add(str, navigator2.Value);
+                        hit.Properties.Add(property.GetAttribute("name", navigator.NamespaceURI), property.Value);
                     }
                     // A missing Location or Title key throws KeyNotFoundException, which is caught
                     // below, so that single result is skipped and the loop continues.
