@@ -189,16 +189,16 @@ namespace NationalInstruments.Search
         /// </summary>
         private void AsyncReport(PluginBackgroundWorker worker)
         {
-            IHitListCollection args = this.FromXML(this._resultQueue.Dequeue());
+            IHitListCollection results = this.FromXML(this._resultQueue.Dequeue());
             if (this._resultQueue.Count > 0)
             {
                 do
                 {
-                    args.MergeCollection(this.FromXML(this._resultQueue.Dequeue()));
+                    results.MergeCollection(this.FromXML(this._resultQueue.Dequeue()));
                 }
                 while (this._resultQueue.Count > 0);
             }
-            worker.ReportProgress(0, args);
+            worker.ReportProgress(0, results);
         }
 
         /// <summary>
