@@ -5,7 +5,6 @@ namespace NationalInstruments.Search
     using System.ComponentModel;
     using System.Diagnostics;
     using System.IO;
-    using System.Runtime.ExceptionServices;
     using System.Runtime.InteropServices;
     using System.Security;
     using System.Text;
@@ -110,7 +109,6 @@ namespace NationalInstruments.Search
         /// Both branches close the session and free the callback handle once; _pFunc is nulled so a
         /// second call does not free the handle twice.
         /// </summary>
-        [HandleProcessCorruptedStateExceptions]
         protected virtual unsafe void Dispose([MarshalAs(UnmanagedType.U1)] bool disposing)
         {
             if (disposing)
